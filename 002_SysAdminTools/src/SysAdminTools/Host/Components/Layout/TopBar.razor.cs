@@ -1,0 +1,85 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
+using SysAdminTools.Core.Machine;
+using SysAdminTools.Core.Security;
+
+namespace SysAdminTools.Host.Components.Layout;
+
+public partial class TopBar
+{
+    [Inject] private Microsoft.JSInterop.IJSRuntime JsRuntime { get; set; } = default!;
+
+    private PrivilegeLevel _priv;
+    private string _account = "";
+    private string _theme = "light";
+
+    private string RoleTooltip
+    {
+        get
+        {
+            var dow = Env.DomainOrWorkgroup;
+            return string.IsNullOrEmpty(dow) ? Env.Label : $"{Env.Label} — {dow}";
+        }
+    }
+
+    private string Breadcrumb
+    {
+        get
+        {
+            var rel = Nav.ToBaseRelativePath(Nav.Uri);
+            return rel switch
+            {
+                "" or "/" => "Dashboard",
+                _         => "/" + rel.Trim('/')
+            };
+        }
+    }
+
+    private async Task OpenPalette()
+    {
+        await JsRuntime.InvokeVoidAsync("sysadmintools.openCommandPalette");
+    }
+
+    private async Task ToggleTheme()
+    {
+        try
+        {
+            var newTheme = await JsRuntime.InvokeAsync<string>("sysadmintools.toggleTheme");
+            _theme = newTheme;
+        }
+        catch (Microsoft.JSInterop.JSException)
+        {
+            // If JS hasn't loaded yet, ignore
+        }
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (firstRender)
+        {
+            try
+            {
+                var current = await JsRuntime.InvokeAsync<string>("sysadmintools.getTheme");
+                _theme = current;
+                StateHasChanged();
+            }
+            catch (Microsoft.JSInterop.JSException) { }
+        }
+    }
+
+    protected override void OnInitialized()
+    {
+        _priv    = PrivilegeInspector.Current();
+        _account = PrivilegeInspector.CurrentAccountName();
+        Nav.LocationChanged += (_, _) => InvokeAsync(StateHasChanged);
+    }
+
+    private static string PrivLabel(PrivilegeLevel p) => p switch
+    {
+        PrivilegeLevel.System  => "SYSTEM",
+        PrivilegeLevel.Admin   => "Admin",
+        PrivilegeLevel.User    => "User",
+        _                      => p.ToString()
+    };
+}

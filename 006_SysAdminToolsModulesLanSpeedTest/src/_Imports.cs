@@ -1,0 +1,17 @@
+using System.Net.Http;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Components.Web;
+using SysAdminTools.Core.Components;
+using SysAdminTools.Core.Job;
+using SysAdminTools.Modules.LanSpeedTest.Pages;
+
+namespace SysAdminTools.Modules.LanSpeedTest;
+
+public class _Imports : ComponentBase
+{
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+    }
+}

@@ -1,0 +1,1 @@
+namespace SysAdminTools.Modules.LockoutInvestigator;

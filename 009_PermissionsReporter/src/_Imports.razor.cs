@@ -1,0 +1,10 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
+using SysAdminTools.Core.Modules;
+using SysAdminTools.Modules.PermissionsReporter;
+using SysAdminTools.Modules.PermissionsReporter.Pages;
+using SysAdminTools.Modules.PermissionsReporter.Services;
