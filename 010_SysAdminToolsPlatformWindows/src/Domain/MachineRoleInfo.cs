@@ -41,10 +41,10 @@ public static class MachineRoleInfo
 
             var role = info.MachineRole switch
             {
-                DsRoleMachineRole.StandaloneWorkstation => MachineRole.StandaloneWorkstation,
-                DsRoleMachineRole.MemberWorkstation => MachineRole.MemberWorkstation,
-                DsRoleMachineRole.StandaloneServer => MachineRole.StandaloneServer,
-                DsRoleMachineRole.MemberServer => MachineRole.MemberServer,
+                DsRoleMachineRole.StandaloneWorkstation => MachineRole.WorkgroupWorkstation,
+                DsRoleMachineRole.MemberWorkstation => MachineRole.DomainWorkstation,
+                DsRoleMachineRole.StandaloneServer => MachineRole.WorkgroupServer,
+                DsRoleMachineRole.MemberServer => MachineRole.DomainServer,
                 DsRoleMachineRole.PrimaryDomainController or DsRoleMachineRole.BackupDomainController
                                                 => MachineRole.DomainController,
                 _ => MachineRole.Unknown,

@@ -70,16 +70,19 @@ public partial class TopBar
 
     protected override void OnInitialized()
     {
-        _priv    = PrivilegeInspector.Current();
-        _account = PrivilegeInspector.CurrentAccountName();
+        if (OperatingSystem.IsWindows())
+        {
+            _priv    = PrivilegeInspector.Current();
+            _account = PrivilegeInspector.CurrentAccountName();
+        }
         Nav.LocationChanged += (_, _) => InvokeAsync(StateHasChanged);
     }
 
     private static string PrivLabel(PrivilegeLevel p) => p switch
     {
-        PrivilegeLevel.System  => "SYSTEM",
-        PrivilegeLevel.Admin   => "Admin",
-        PrivilegeLevel.User    => "User",
-        _                      => p.ToString()
+        PrivilegeLevel.LocalSystem => "SYSTEM",
+        PrivilegeLevel.LocalAdmin  => "Admin",
+        PrivilegeLevel.Standard    => "User",
+        _                          => p.ToString()
     };
 }
