@@ -11,9 +11,9 @@ public sealed class AdReporterModule : ISysAdminModule
     public string Name => "AD reporter";
     public string Description => "Active Directory reports — who's in the privileged groups, and more.";
     public string? Icon => "shield";
-    public ModuleCategory Category => ModuleCategory.Reports;
-    public ModuleMode SupportedModes => ModuleMode.Online;
-    public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.Regular;
+    public ModuleCategory Category => ModuleCategory.DirectoryServices;
+    public ModuleMode SupportedModes => ModuleMode.Domain;
+    public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.Standard;
     public IReadOnlyList<string> RequiredWindowsFeatures => [];
 
     public void Register(IModuleRegistrationContext ctx)

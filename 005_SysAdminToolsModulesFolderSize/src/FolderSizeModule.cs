@@ -11,8 +11,8 @@ public sealed class FolderSizeModule : ISysAdminModule
     public string Name => "Storage scan";
     public string Description => "Scan local folders or network shares — see what's eating disk.";
     public string Icon => "folder-tree";
-    public ModuleCategory Category => ModuleCategory.Server;
-    public ModuleMode SupportedModes => ModuleMode.Local | ModuleMode.Remote;
+    public ModuleCategory Category => ModuleCategory.Storage;
+    public ModuleMode SupportedModes => ModuleMode.Client | ModuleMode.Domain;
     public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.None;
     public IReadOnlyList<string> RequiredWindowsFeatures => Array.Empty<string>();
 
@@ -22,8 +22,8 @@ public sealed class FolderSizeModule : ISysAdminModule
         ctx.Services.AddScoped<ScanRepository>();
         ctx.Services.AddScoped<CredentialStore>();
 
-        ctx.AddNavigation(new NavEntry(Id, "Storage scan", "/tools/folder-size", Icon, Category, sortOrder: 10));
-        ctx.AddNavigation(new NavEntry(Id, "Network storage scan", "/tools/network-storage", "server", Category, sortOrder: 11));
+        ctx.AddNavigation(new NavEntry(Id, "Storage scan", "/tools/folder-size", Icon, Category, Order: 10));
+        ctx.AddNavigation(new NavEntry(Id, "Network storage scan", "/tools/network-storage", "server", Category, Order: 11));
 
         ctx.MapPage("/tools/folder-size",                    typeof(LocalScanPage));
         ctx.MapPage("/tools/folder-size/history",            typeof(LocalHistoryPage));

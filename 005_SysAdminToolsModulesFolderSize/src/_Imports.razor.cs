@@ -9,6 +9,6 @@ using Microsoft.JSInterop;
 
 namespace SysAdminTools.Modules.FolderSize;
 
-public class _Imports : ComponentBase
+public partial class _Imports
 {
 }

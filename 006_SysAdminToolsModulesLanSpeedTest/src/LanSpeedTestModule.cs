@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SysAdminTools.Core.Modules;
@@ -13,13 +14,13 @@ public sealed class LanSpeedTestModule : ISysAdminModule
     public string Description => "Throughput test — raw TCP between instances, or over an existing SMB share (no firewall change on the far side).";
     public string Icon => "activity";
     public ModuleCategory Category => ModuleCategory.Diagnostics;
-    public ModuleMode SupportedModes => ModuleMode.Standalone | ModuleMode.ClientSide;
-    public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.User;
+    public ModuleMode SupportedModes => ModuleMode.Client | ModuleMode.Domain;
+    public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.Standard;
     public IReadOnlyList<string> RequiredWindowsFeatures => Array.Empty<string>();
 
     public void Register(IModuleRegistrationContext ctx)
     {
-        ctx.Services.AddSingleton(new SpeedTestOptions());
+        ctx.Services.AddSingleton(ctx.Configuration.GetSection(SpeedTestOptions.SectionName).Get<SpeedTestOptions>() ?? new SpeedTestOptions());
         ctx.Services.AddSingleton<PeerDiscoveryService>();
         ctx.Services.AddHostedService(sp => sp.GetRequiredService<PeerDiscoveryService>());
         ctx.Services.AddHostedService<SpeedTestServer>();

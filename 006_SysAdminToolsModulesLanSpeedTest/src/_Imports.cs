@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
-using SysAdminTools.Core.Components;
-using SysAdminTools.Core.Job;
 using SysAdminTools.Modules.LanSpeedTest.Pages;
 
 namespace SysAdminTools.Modules.LanSpeedTest;

@@ -16,11 +16,11 @@ public sealed class LockoutInvestigatorModule : ISysAdminModule
     public string Name => "Lockout investigator";
     public string Description => "Find why an AD account keeps locking out — pinpoint the source and fix stale credentials.";
     public string Icon => "unlock";
-    public ModuleCategory Category => ModuleCategory.User;
+    public ModuleCategory Category => ModuleCategory.DirectoryServices;
     /// <summary>
-    /// Flags combine, so the tool is offered in both online and on-premises modes.
+    /// The tool reads Active Directory, so it is offered in domain mode only.
     /// </summary>
-    public ModuleMode SupportedModes => ModuleMode.Online | ModuleMode.OnPrem;
+    public ModuleMode SupportedModes => ModuleMode.Domain;
     public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.Standard;
     /// <summary>
     /// An empty list means the tool needs no extra Windows features installed.

@@ -1,4 +1,4 @@
 namespace SysAdminTools.Modules.NetworkScanner.Services.Snmp;
 
 /// <summary>Classification result for a topology node.</summary>
-public enum TopoKind { Router, Switch, Firewall, AccessPoint, Server, Printer, Unknown }
+public enum TopoKind { Router, Switch, Firewall, AccessPoint, Server, Printer, Workstation, Device, Unknown }

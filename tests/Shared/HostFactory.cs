@@ -23,6 +23,8 @@ public sealed class HostFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("Database:Path", DatabasePath);
+        // Discovery stays on this machine: the loopback broadcast, never the LAN's.
+        builder.UseSetting("SpeedTest:AnnounceAddress", "127.255.255.255");
         foreach (var (key, value) in _settings)
         {
             builder.UseSetting(key, value);

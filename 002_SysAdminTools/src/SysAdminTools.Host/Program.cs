@@ -14,6 +14,9 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 });
 
 builder.Host.UseWindowsService(options => options.ServiceName = "SysAdminTools");
+// A build that isn't published serves wwwroot, the framework's and the modules' static files from
+// where the build manifest says they are; a published one has none and serves its own wwwroot.
+builder.WebHost.UseStaticWebAssets();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(builder.Configuration.GetValue("Port", 5280)));
 
 using var startupLoggerFactory = LoggerFactory.Create(logging => logging.AddConsole());
@@ -36,7 +39,7 @@ using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
 }
 
-app.UseStaticFiles();
+app.MapStaticAssets();
 app.UseAntiforgery();
 app.MapHub<ScanHub>(ScanHub.Route);
 app.MapRazorComponents<App>()

@@ -291,7 +291,7 @@ public sealed class AdReports
             {
                 GetString(entry, "sAMAccountName") ?? "(unknown)",
                 GetString(entry, "displayName") ?? "",
-                daysLeft < 0 ? $"expired ({-daysLeft}d ago)" : daysLeft.ToString(),
+                daysLeft < 0 ? $"expired ({(int)(now - expiry.Value).TotalDays}d ago)" : daysLeft.ToString(),
                 expiry.Value.ToLocalTime().ToString("yyyy-MM-dd"),
                 entry.DistinguishedName,
             }));
@@ -400,7 +400,7 @@ public sealed class AdReports
     {
         var req = new SearchRequest(baseDn, filter, scope, attrs);
         req.Controls.Add(new PageResultRequestControl(500));
-        req.Controls.Add(new SearchOptionsControl(SearchOption.DomainScope));
+        req.Controls.Add(new SearchOptionsControl(System.DirectoryServices.Protocols.SearchOption.DomainScope));
 
         var results = new List<SearchResultEntry>();
         while (true)

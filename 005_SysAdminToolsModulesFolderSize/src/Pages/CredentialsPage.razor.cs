@@ -6,7 +6,7 @@ using SysAdminTools.Platform.Windows.Network;
 namespace SysAdminTools.Modules.FolderSize.Pages;
 
 [Route("/tools/network-storage/credentials")]
-public class CredentialsPage : ComponentBase
+public partial class CredentialsPage : ComponentBase
 {
     [Inject] private CredentialStore Store { get; set; } = default!;
 

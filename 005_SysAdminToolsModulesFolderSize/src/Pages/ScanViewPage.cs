@@ -336,9 +336,10 @@ public class ScanViewPage : ComponentBase, IAsyncDisposable
                 _ticker = new Timer(_ => InvokeAsync(() =>
                 {
                     if (_scan is null) return;
+                    var ended = _scan.State is ScanState.Completed or ScanState.Cancelled or ScanState.Failed;
                     Rebuild();
                     StateHasChanged();
-                    if (_scan.State is ScanState.Completed or ScanState.Cancelled or ScanState.Failed)
+                    if (ended)
                     {
                         _ticker?.Dispose();
                         _ticker = null;

@@ -64,7 +64,7 @@ public sealed class FolderScan
             FilesScanned = fileCount,
             FoldersScanned = folderCount,
             BytesScanned = bytes,
-            State = failureMessage is null ? ScanState.Complete : ScanState.Failed,
+            State = failureMessage is null ? ScanState.Completed : ScanState.Failed,
         };
         scan.RehydratedDurationMs = durationMs;
         foreach (var s in skipped) scan.Skipped.Add(s);

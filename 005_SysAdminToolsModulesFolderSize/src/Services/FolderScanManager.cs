@@ -186,7 +186,7 @@ public sealed class FolderScanManager
         {
             await using var scope = _scopes.CreateAsyncScope();
             var repo = scope.ServiceProvider.GetRequiredService<ScanRepository>();
-            await repo.SaveAsync(scan);
+            await repo.SaveAsync(scan, null);
             _log.LogInformation("Saved scan {Id} to DB", scan.Id);
         }
         catch (Exception ex)
@@ -280,16 +280,16 @@ public sealed class FolderScanManager
         {
             switch (outcome)
             {
-                case FastFileEnumerator.Outcome.Ok:
+                case FastFileEnumerator.Outcome.Completed:
                     list.Add(entry);
                     break;
                 case FastFileEnumerator.Outcome.AccessDenied:
                     scan.Skipped.Add(new SkippedEntry(path, "Access denied"));
                     break;
-                case FastFileEnumerator.Outcome.NotFound:
+                case FastFileEnumerator.Outcome.PathNotFound:
                     scan.Skipped.Add(new SkippedEntry(path, "Path not found"));
                     break;
-                case FastFileEnumerator.Outcome.Error:
+                case FastFileEnumerator.Outcome.UnknownError:
                     scan.Skipped.Add(new SkippedEntry(path, "Enumeration error"));
                     break;
             }

@@ -46,8 +46,8 @@ public static class ScanDiff
                     (false, _,     _,   _  )   => DiffStatus.Added,
                     (true,  false, _,   _  )   => DiffStatus.Removed,
                     (_,     _,     var A, var B) when B > A => DiffStatus.Grew,
-                    (_,     _,     var A, var B) when B < A => DiffStatus.Shrank,
-                    _                          => DiffStatus.Same,
+                    (_,     _,     var A, var B) when B < A => DiffStatus.Shrunk,
+                    _                          => DiffStatus.Unchanged,
                 };
 
             var name = inB ? nb!.Name : na!.Name;

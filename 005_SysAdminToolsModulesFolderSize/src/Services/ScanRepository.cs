@@ -34,7 +34,7 @@ public sealed class ScanRepository
 
     /// <summary>Persists the full-fidelity tree via hand-rolled SQL inside one transaction.
     /// The scan row is INSERTed first; then folders; then files; then skipped entries.</summary>
-public async Task<Guid> SaveAsync(FolderScan scan, string name, CancellationToken ct = default)
+public async Task<Guid> SaveAsync(FolderScan scan, string? name, CancellationToken ct = default)
 {
     var conn = (SqliteConnection)_db.Database.GetDbConnection();
     if (conn.State != System.Data.ConnectionState.Open)

@@ -129,7 +129,7 @@ public sealed class PeerDiscoveryService : BackgroundService
         // listening see us right away instead of waiting for the first
         // regular tick. Mitigates losing single-packet beacons to UDP
         // loss under brief load.
-        var dest = new IPEndPoint(IPAddress.Broadcast, _opts.DiscoveryPort);
+        var dest = new IPEndPoint(IPAddress.Parse(_opts.AnnounceAddress), _opts.DiscoveryPort);
         try
         {
             for (int i = 0; i < 3 && !ct.IsCancellationRequested; i++)

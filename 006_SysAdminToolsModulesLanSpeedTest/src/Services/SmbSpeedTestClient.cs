@@ -142,7 +142,7 @@ public sealed class SmbSpeedTestClient
         }
 
         return SpeedTestResult.FromSamples(SpeedTestProtocol.Direction.Upload,
-            bytesTransferred: total,
+            totalBytes: total,
             durationMs: sw.ElapsedMilliseconds,
             samples: samples);
     }
@@ -177,7 +177,7 @@ public sealed class SmbSpeedTestClient
         }
 
         return SpeedTestResult.FromSamples(SpeedTestProtocol.Direction.Download,
-            bytesTransferred: total,
+            totalBytes: total,
             durationMs: sw.ElapsedMilliseconds,
             samples: samples);
     }

@@ -65,6 +65,8 @@ public sealed class SpeedTestClient
                 lastTick = TryEmitSample(sw, total, lastTick, samples, progress);
             }
             await stream.FlushAsync(ct);
+            // Tells the server the upload is over; it answers BYE once it has read everything.
+            stream.Socket.Shutdown(SocketShutdown.Send);
             return total;
         }
         finally

@@ -66,7 +66,7 @@ public sealed class SpeedTestServer : BackgroundService
             perTest.CancelAfter(TimeSpan.FromMilliseconds(durationMs) + TimeSpan.FromSeconds(5));
 
             var bytes = dir == SpeedTestProtocol.Direction.Upload
-                ? await DrainAsync(stream, durationMs, perTest.Token)
+                ? await DrainAsync(stream, perTest.Token)
                 : await StreamRandomAsync(stream, durationMs, perTest.Token);
 
             await WriteLineAsync(stream, $"BYE {bytes}", CancellationToken.None);
@@ -84,14 +84,16 @@ public sealed class SpeedTestServer : BackgroundService
         }
     }
 
-    private static async Task<long> DrainAsync(NetworkStream s, int durationMs, CancellationToken ct)
+    /// <summary>Reads until the client closes its sending side after its own duration (the
+    /// per-test deadline in <paramref name="ct"/> bounds a client that never does), so the server
+    /// never closes on an upload still in flight.</summary>
+    private static async Task<long> DrainAsync(NetworkStream s, CancellationToken ct)
     {
         var buf = ArrayPool<byte>.Shared.Rent(SpeedTestProtocol.ChunkBytes);
         long total = 0;
-        var sw = Stopwatch.StartNew();
         try
         {
-            while (sw.ElapsedMilliseconds < durationMs)
+            while (true)
             {
                 ct.ThrowIfCancellationRequested();
                 var read = await s.ReadAsync(buf.AsMemory(0, buf.Length), ct);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
-using SysAdminTools.Core.Ad;
 
 namespace SysAdminTools.Modules.LockoutInvestigator.Services;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Security;
 using Microsoft.Win32;
-using SysAdminTools.Core.Environment;
 
 namespace SysAdminTools.Modules.LockoutInvestigator.Services;
 

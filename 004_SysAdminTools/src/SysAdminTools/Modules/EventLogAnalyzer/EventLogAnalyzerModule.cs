@@ -14,10 +14,10 @@ public sealed class EventLogAnalyzerModule : ISysAdminModule
     public string Description => "Scan the Application / System / Security logs and flag likely PC/server problems.";
     public string Icon => "alert-triangle";
     public ModuleCategory Category => ModuleCategory.Diagnostics;
-    public ModuleMode SupportedModes => ModuleMode.Local | ModuleMode.RemoteCentral;
+    public ModuleMode SupportedModes => ModuleMode.Client | ModuleMode.Domain;
 
     // The Security log needs admin; the scan degrades gracefully without it.
-    public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.Elevated;
+    public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.LocalAdmin;
     public IReadOnlyList<string> RequiredWindowsFeatures => Array.Empty<string>();
 
     public void Register(IModuleRegistrationContext ctx)

@@ -11,8 +11,8 @@ public sealed class PermissionsReporterModule : ISysAdminModule
     public string Name => "Permissions reporter";
     public string Description => "Report NTFS folder owners and ACLs; flag inheritance breaks, broad grants and orphaned SIDs.";
     public string Icon => "lock";
-    public ModuleCategory Category => ModuleCategory.FileShareStorage;
-    public ModuleMode SupportedModes => ModuleMode.OnPremises | ModuleMode.Hybrid;
+    public ModuleCategory Category => ModuleCategory.Security;
+    public ModuleMode SupportedModes => ModuleMode.Client | ModuleMode.Domain;
     public RequiredPrivilege RequiredPrivilege => RequiredPrivilege.LocalAdmin;
     public IReadOnlyList<string> RequiredWindowsFeatures => Array.Empty<string>();
 
