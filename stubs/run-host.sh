@@ -2,7 +2,8 @@
 # Starts the host here, in the foreground, on http://localhost:5280 (the port in appsettings.json):
 # builds it (the native Win32 stand-ins in stubs/native with it), starts the stand-in servers that are
 # not running yet (the Samba AD DC in stubs/samba, the SNMP devices in stubs/snmp), points the host at
-# them and keeps its LAN speed test discovery on the loopback broadcast.
+# them and keeps its LAN speed test discovery on the loopback broadcast. Run from any folder, the host
+# takes its build folder as its content root, as the Windows service does, so the appsettings.json beside it applies.
 set -euo pipefail
 repo="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 
@@ -20,4 +21,5 @@ fi
 export SpeedTest__AnnounceAddress=127.255.255.255
 export SYSADMINTOOLS_EVENTLOG_DIR="${SYSADMINTOOLS_EVENTLOG_DIR:-$repo/tests/SysAdminTools.Modules.EventLogAnalyzer.Tests/EventLogs}"
 
-exec dotnet "$repo/002_SysAdminTools/bin/Debug/net10.0/SysAdminTools.Host.dll" "$@"
+build="$repo/002_SysAdminTools/bin/Debug/net10.0"
+exec dotnet "$build/SysAdminTools.Host.dll" --contentRoot="$build" "$@"

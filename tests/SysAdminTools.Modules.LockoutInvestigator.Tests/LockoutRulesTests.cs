@@ -71,7 +71,7 @@ public sealed class LockoutRulesTests
     }
 
     [Fact]
-    public void Verdict_flags_auditing_off_and_a_log_too_small()
+    public void Verdict_flags_auditing_off_a_log_too_small_and_an_unreadable_log()
     {
         var health = new SecurityLogHealth("Circular", 20, 20, 1000, true, DateTime.UtcNow.AddHours(-6), 6);
         EventCount Count(int id, int n) => new(id, "", n, null);
@@ -84,6 +84,8 @@ public sealed class LockoutRulesTests
         Assert.StartsWith("The Security log holds only 6 hours of events, less than the 24-hour window", verdict[1]);
         Assert.StartsWith("Auditing and the Security log look sufficient", Assert.Single(
             LockoutService.BuildVerdict([Count(4740, 1), Count(4625, 5), new EventCount(4771, "", 0, "denied")], health, 4)));
+        Assert.Equal("The Security log could not be read: its state can't be judged.", Assert.Single(LockoutService.BuildVerdict(
+            [new EventCount(4740, "", 0, "denied")], new SecurityLogHealth("Unknown", 0, 0, 0, null, null, 0), 24)));
     }
 
     [Theory]

@@ -221,7 +221,7 @@ public class LockoutPage : ComponentBase
             new[] { new[]
             {
                 h.LogMode, h.CurrentMB.ToString("0.#", CultureInfo.InvariantCulture), h.MaxMB.ToString("0.#", CultureInfo.InvariantCulture),
-                h.RecordCount.ToString("N0", CultureInfo.InvariantCulture), h.Enabled ? "Yes" : "No",
+                h.RecordCount.ToString("N0", CultureInfo.InvariantCulture), h.Enabled is { } enabled ? (enabled ? "Yes" : "No") : "—",
                 Time(h.OldestUtc), h.SpanHours.ToString("0.#", CultureInfo.InvariantCulture),
             } }, "");
 

@@ -351,7 +351,9 @@ public sealed class LockoutService
     internal static IReadOnlyList<string> BuildVerdict(IReadOnlyList<EventCount> counts, SecurityLogHealth health, int hoursBack)
     {
         var verdict = new List<string>();
-        if (!health.Enabled)
+        if (health.Enabled is null)
+            verdict.Add("The Security log could not be read: its state can't be judged.");
+        else if (health.Enabled == false)
             verdict.Add("The Security log is disabled: nothing is being recorded.");
         var readable = counts.Where(c => c.Error is null).ToList();
         if (readable.Count > 0 && readable.All(c => c.Count == 0))
@@ -381,7 +383,7 @@ public sealed class LockoutService
         catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException)
         {
             notes.Add($"The Security log's configuration could not be read: {ex.Message}");
-            return new SecurityLogHealth("Unknown", 0, 0, 0, false, null, 0);
+            return new SecurityLogHealth("Unknown", 0, 0, 0, null, null, 0);
         }
     }
 

@@ -6,14 +6,14 @@ namespace SysAdminTools.Modules.LockoutInvestigator.Services;
 
 /// <summary>
 /// OldestUtc is nullable, so callers must handle a log with no oldest entry; SpanHours is a plain
-/// double with no null case.
+/// double with no null case. Enabled is null when the log could not be read.
 /// </summary>
 public sealed record SecurityLogHealth(
     string LogMode,
     double CurrentMB,
     double MaxMB,
     long RecordCount,
-    bool Enabled,
+    bool? Enabled,
     DateTime? OldestUtc,
     double SpanHours);
 
