@@ -142,11 +142,12 @@ public sealed class TopologyDiscovery
         string targets, string community,
         IProgress<TopologyProgress>? progress = null, CancellationToken ct = default)
     {
-        var ips = ParseTargets(targets);
+        var ips = ParseTargets(targets, MaxTargets);
         // The limit applies after expansion and deduplication, so overlapping ranges count once.
+        // Expansion stops one past the limit, so a wide range is never listed whole.
         if (ips.Count > MaxTargets)
             throw new ArgumentException(
-                $"{ips.Count:N0} addresses is more than this tool will scan in one run (limit {MaxTargets:N0}). " +
+                $"The targets hold more than {MaxTargets:N0} addresses, the most this tool will scan in one run. " +
                 "Narrow the ranges, or run them separately.", nameof(targets));
 
         var client = new SnmpClient(community, 2000);
@@ -539,9 +540,10 @@ public sealed class TopologyDiscovery
     /// separated by commas, semicolons or whitespace; anything that does not parse is skipped.
     /// <para/>
     /// Order is preserved and duplicates are dropped, because the order is how the results are
-    /// read against the ranges the person asked for.
+    /// read against the ranges the person asked for. Expansion stops once the list holds more
+    /// than <paramref name="limit"/> addresses.
     /// </summary>
-    public static List<IPAddress> ParseTargets(string? targets)
+    public static List<IPAddress> ParseTargets(string? targets, int limit = int.MaxValue)
     {
         var ips = new List<IPAddress>();
         if (string.IsNullOrWhiteSpace(targets)) return ips;
@@ -562,7 +564,10 @@ public sealed class TopologyDiscovery
                     // Duplicates are checked by string form, so a range that overlaps an earlier
                     // one adds only the addresses not already listed, in the order first seen.
                     foreach (var ip in range.EnumerateHosts())
+                    {
                         if (seen.Add(ip.ToString())) ips.Add(ip);
+                        if (ips.Count > limit) return ips;
+                    }
                 }
                 continue;
             }

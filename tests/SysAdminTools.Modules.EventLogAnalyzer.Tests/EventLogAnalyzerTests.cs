@@ -56,6 +56,9 @@ public sealed class EventLogAnalyzerTests : IDisposable
         Assert.Equal("NTFS / filesystem errors", EventRules.Match("System", 7, "Microsoft-Windows-Ntfs")?.Title);
         Assert.Null(EventRules.Match("System", 7, "Contoso-Widget"));
         Assert.Equal("Disk / storage errors", EventRules.Match("System", 7, "Ntfs-disk")?.Title);
+        // The other table: a provider's own rule and a one-ID rule stand ahead of the wider rules.
+        Assert.Equal("Bad disk blocks (NVMe)", ProblemRules.Match("System", 7, "stornvme")?.Title);
+        Assert.Equal("Device failed to load", ProblemRules.Match("System", 219, null)?.Title);
     }
 
     [Fact]

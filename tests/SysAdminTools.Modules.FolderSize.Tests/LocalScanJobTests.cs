@@ -77,6 +77,7 @@ public sealed class LocalScanJobTests
         Tab(view, "Treemap");
         var treemap = view.FindComponent<TreemapView>();
         treemap.FindAll("rect.tm-folder")[0].Click();
+        view.Render(_ => { }); // the page renders again, handing the treemap the same root
         Assert.Equal([f.Tree, "a"], treemap.FindAll(".bc-link").Select(b => b.TextContent));
         treemap.FindAll(".bc-link")[0].Click();
         Assert.Single(treemap.FindAll(".bc-link"));

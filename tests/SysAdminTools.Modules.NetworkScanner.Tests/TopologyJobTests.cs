@@ -64,8 +64,9 @@ public sealed class TopologyJobTests : IDisposable
     {
         var discovery = _factory.Services.GetRequiredService<TopologyDiscovery>();
 
-        var tooMany = await Assert.ThrowsAsync<ArgumentException>(() => discovery.DiscoverAsync("127.1.0.0/18", "public"));
-        Assert.StartsWith("16,382 addresses is more than this tool will scan in one run (limit 8,192).", tooMany.Message);
+        // A mistyped /8 is refused at once, without listing its 16 million addresses.
+        var tooMany = await Assert.ThrowsAsync<ArgumentException>(() => discovery.DiscoverAsync("127.1.0.0/18 10.0.0.0/8", "public"));
+        Assert.StartsWith("The targets hold more than 8,192 addresses, the most this tool will scan in one run.", tooMany.Message);
 
         using var cts = new CancellationTokenSource();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => discovery.DiscoverAsync(Targets, "public",

@@ -482,6 +482,8 @@ public class AdReportPage : ComponentBase
         {
             _tableLoading = false;
         }
+        // A generic tab opened while this one was loading runs now.
+        await Show(_tab);
     }
 
     private static string GenericDescription(Tab tab) => tab switch

@@ -374,16 +374,25 @@ public sealed class AdReports
     private static LdapConnection Connect(string domain, out string baseDn)
     {
         var conn = new LdapConnection(new LdapDirectoryIdentifier(domain)) { AuthType = AuthType.Negotiate };
-        conn.Timeout = TimeSpan.FromSeconds(30);
-        conn.SessionOptions.ProtocolVersion = 3;
-        conn.Bind();
+        try
+        {
+            conn.Timeout = TimeSpan.FromSeconds(30);
+            conn.SessionOptions.ProtocolVersion = 3;
+            conn.Bind();
 
-        var rootDse = (SearchResponse)conn.SendRequest(
-            new SearchRequest(null, "(objectClass=*)", SearchScope.Base, "defaultNamingContext"));
-        baseDn = rootDse.Entries.Count > 0 && rootDse.Entries[0].Attributes.Contains("defaultNamingContext")
-            ? rootDse.Entries[0].Attributes["defaultNamingContext"][0].ToString()!
-            : DomainToBaseDn(domain);
-        return conn;
+            var rootDse = (SearchResponse)conn.SendRequest(
+                new SearchRequest(null, "(objectClass=*)", SearchScope.Base, "defaultNamingContext"));
+            baseDn = rootDse.Entries.Count > 0 && rootDse.Entries[0].Attributes.Contains("defaultNamingContext")
+                ? rootDse.Entries[0].Attributes["defaultNamingContext"][0].ToString()!
+                : DomainToBaseDn(domain);
+            return conn;
+        }
+        catch
+        {
+            // A connection that never got to its caller is released here.
+            conn.Dispose();
+            throw;
+        }
     }
 
     private static string? FindGroupDn(LdapConnection conn, string baseDn, string sam)

@@ -120,6 +120,8 @@ public class HistoryView : ComponentBase
             builder.AddAttribute(43, "checked", isSelected);
             builder.AddAttribute(44, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                 (ChangeEventArgs e) => ToggleSelect(scan.Id, (bool)(e.Value ?? false))));
+            // The box's own tick is recorded, so a refused third pick is unticked on the next render.
+            builder.SetUpdatesAttributeName("checked");
             builder.CloseElement();
             builder.CloseElement();
 

@@ -222,7 +222,7 @@ public class TopFilesView : ComponentBase
                 if (maxSize.HasValue && f.Size > maxSize.Value) return false;
                 if (after.HasValue || before.HasValue)
                 {
-                    var dt = new DateTime(f.LastWriteTimeUtcTicks, DateTimeKind.Utc).Date;
+                    var dt = new DateTime(f.LastWriteTimeUtcTicks, DateTimeKind.Utc).ToLocalTime().Date;
                     if (after.HasValue  && dt < after.Value)   return false;
                     if (before.HasValue && dt > before.Value)  return false;
                 }

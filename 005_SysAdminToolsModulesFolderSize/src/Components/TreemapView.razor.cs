@@ -26,7 +26,8 @@ public partial class TreemapView : ComponentBase
 
     protected override void OnParametersSet()
     {
-        if (_current is null || !ReferenceEquals(_current, Root))
+        // A different root starts over; the same root handed again keeps the drill-down.
+        if (_trail.Count == 0 || !ReferenceEquals(_trail[0], Root))
         {
             _trail = new() { Root };
             _current = Root;

@@ -16,7 +16,13 @@ public sealed class FolderScan
     public DateTime StartedUtc { get; init; } = DateTime.UtcNow;
     public DateTime? CompletedUtc { get; internal set; }
 
-    public ScanState State { get; internal set; }
+    private ScanState _state;
+    public ScanState State { get => _state; internal set => _state = value; }
+
+    /// <summary>Sets <see cref="State"/> to <paramref name="value"/> only while it still is
+    /// <paramref name="expected"/>, so a user's pause or cancel never overwrites the worker's end state.</summary>
+    internal bool TrySetState(ScanState expected, ScanState value) =>
+        Interlocked.CompareExchange(ref _state, value, expected) == expected;
 
     public FolderNode Root { get; }
 
@@ -89,5 +95,5 @@ public sealed class FolderScan
         BytesScanned: Interlocked.Read(ref BytesScanned),
         SkippedCount: Skipped.Count,
         CurrentPath: CurrentPath,
-        ElapsedMs: Stopwatch.ElapsedMilliseconds);
+        ElapsedMs: ElapsedMs);
 }

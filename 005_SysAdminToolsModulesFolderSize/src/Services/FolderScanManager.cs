@@ -73,27 +73,25 @@ public sealed class FolderScanManager
     public void Cancel(Guid id)
     {
         if (!_scans.TryGetValue(id, out var scan)) return;
-        if (scan.State is not (ScanState.Running or ScanState.Paused)) return;
+        if (!scan.TrySetState(ScanState.Running, ScanState.Cancelling)
+            && !scan.TrySetState(ScanState.Paused, ScanState.Cancelling)) return;
 
-        scan.State = ScanState.Cancelling;
         scan.PauseGate.Set();
         scan.Cts.Cancel();
     }
 
     public void Pause(Guid id)
     {
-        if (_scans.TryGetValue(id, out var scan) && scan.State == ScanState.Running)
+        if (_scans.TryGetValue(id, out var scan) && scan.TrySetState(ScanState.Running, ScanState.Paused))
         {
-            scan.State = ScanState.Paused;
             scan.PauseGate.Reset();
         }
     }
 
     public void Resume(Guid id)
     {
-        if (_scans.TryGetValue(id, out var scan) && scan.State == ScanState.Paused)
+        if (_scans.TryGetValue(id, out var scan) && scan.TrySetState(ScanState.Paused, ScanState.Running))
         {
-            scan.State = ScanState.Running;
             scan.PauseGate.Set();
         }
     }
@@ -336,7 +334,11 @@ public sealed class FolderScanManager
             foreach (var pattern in excluded)
             {
                 if (string.IsNullOrWhiteSpace(pattern)) continue;
-                if (entry.FullPath.StartsWith(pattern, StringComparison.OrdinalIgnoreCase))
+                // A pattern names a folder: it and what lies under it, not a sibling whose name
+                // only starts the same.
+                var folder = Path.EndsInDirectorySeparator(pattern) ? pattern : pattern + Path.DirectorySeparatorChar;
+                if (entry.FullPath.Equals(pattern, StringComparison.OrdinalIgnoreCase)
+                    || entry.FullPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                 {
                     scan.Skipped.Add(new SkippedEntry(entry.FullPath, $"Excluded by user pattern '{pattern}'"));
                     return true;

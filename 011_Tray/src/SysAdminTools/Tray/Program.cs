@@ -81,6 +81,9 @@ internal static class Program
                 if (status is not null and not ServiceControllerStatus.Running)
                 {
                     ControlService(start: true);
+                    // sc.exe only asks for the start; the browser opens once the service is running.
+                    using var controller = new ServiceController(ServiceName);
+                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 }
 
                 Process.Start(new ProcessStartInfo($"{AppUrl}{_port}/") { UseShellExecute = true });

@@ -722,8 +722,9 @@ public class TopologyPage : ComponentBase, IDisposable
         // Both sides go through ParseTargets and are compared address by address, not as CIDR
         // text. The comparison is against what is in the box now, not what the last run covered. A
         // reported network is hidden as soon as any one of its addresses is among the targets. So
-        // clicking its chip removes it from this list on the next render, before any new run.
-        var scanned = TopologyDiscovery.ParseTargets(_targets)
+        // clicking its chip removes it from this list on the next render, before any new run. The
+        // box is read only up to the scan limit, so a mistyped wide range doesn't stall each render.
+        var scanned = TopologyDiscovery.ParseTargets(_targets, TopologyDiscovery.MaxTargets)
             .Select(ip => ip.ToString())
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -737,7 +738,14 @@ public class TopologyPage : ComponentBase, IDisposable
 
     private async Task ForgetRecent(Guid id)
     {
-        await Targets.DeleteAsync(id);
+        try
+        {
+            await Targets.DeleteAsync(id);
+        }
+        catch (Exception ex)
+        {
+            _error = "Could not forget the target: " + ex.Message;
+        }
         await LoadRecentAsync();
     }
 

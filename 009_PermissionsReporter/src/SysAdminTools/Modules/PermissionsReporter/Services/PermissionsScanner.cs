@@ -36,6 +36,8 @@ public sealed class PermissionsScanner
     public PermissionScanResult Scan(PermissionScanOptions options, CancellationToken ct = default)
     {
         var root = options.RootPath.Trim().TrimEnd('\\');
+        // A drive root keeps its backslash: a bare "C:" is the drive's current folder, not its root.
+        if (root.EndsWith(':')) root += '\\';
         if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
             throw new DirectoryNotFoundException($"Path doesn't exist or isn't accessible: {options.RootPath}");
 
