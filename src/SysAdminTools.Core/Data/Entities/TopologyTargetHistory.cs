@@ -10,7 +10,7 @@ namespace SysAdminTools.Core.Data.Entities
         /// </summary>
         public Guid Id { get; set; } = Guid.NewGuid();
 
-        // Store the last used task (requested) targets string (semicolon-separated tokens)
+        // The last requested targets, normalised to comma-separated tokens
         public string Targets { get; set; } = string.Empty;
 
         // Outcome counts from last run
