@@ -3,7 +3,6 @@ namespace SysAdminTools.Platform.Windows.Diagnostics;
 /// <summary>
 /// Per-volume disk snapshot.
 /// </summary>
-#pragma warning disable SA1313 // Project owner: records use Pascal-cased primary ctor params.
 public sealed record DiskInfo(string Name, string? Label, string? FileSystem, long TotalBytes, long FreeBytes)
 {
     public long UsedBytes => TotalBytes - FreeBytes;
@@ -15,4 +14,3 @@ public sealed record DiskInfo(string Name, string? Label, string? FileSystem, lo
     public double UsedFraction =>
         TotalBytes <= 0 ? 0.0 : (double)UsedBytes / TotalBytes;
 }
-#pragma warning restore SA1313

@@ -45,7 +45,7 @@ public sealed class ShareConnectionException : Win32Exception
         1219 => new ShareConnectionException(code, ShareConnectionErrorKind.CredentialConflict, shareRoot,
                     $"A different credential is already cached for {shareRoot}. Disconnect the existing session ('net use \\\\server /delete') and retry."),
         1222 => new ShareConnectionException(code, ShareConnectionErrorKind.NetworkUnavailable, shareRoot,
-                    $"Network is unavailable."),
+                    "Network is unavailable."),
         _ => new ShareConnectionException(code, ShareConnectionErrorKind.Unknown, shareRoot,
                     $"WNetAddConnection2 failed with Win32 error {code}."),
     };
