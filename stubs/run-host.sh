@@ -7,7 +7,7 @@
 set -euo pipefail
 repo="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 
-dotnet build "$repo/002_SysAdminTools/SysAdminTools.Host.csproj" -v quiet -nologo >&2
+dotnet build "$repo/src/SysAdminTools.Host/SysAdminTools.Host.csproj" -v quiet -nologo >&2
 
 if ! { [[ -f "$repo/stubs/samba/run/samba.pid" ]] && kill -0 "$(cat "$repo/stubs/samba/run/samba.pid")" 2>/dev/null; }; then
     "$repo/stubs/samba/samba.sh" start >&2
@@ -21,5 +21,5 @@ fi
 export SpeedTest__AnnounceAddress=127.255.255.255
 export SYSADMINTOOLS_EVENTLOG_DIR="${SYSADMINTOOLS_EVENTLOG_DIR:-$repo/tests/SysAdminTools.Modules.EventLogAnalyzer.Tests/EventLogs}"
 
-build="$repo/002_SysAdminTools/bin/Debug/net10.0"
+build="$repo/src/SysAdminTools.Host/bin/Debug/net10.0"
 exec dotnet "$build/SysAdminTools.Host.dll" --contentRoot="$build" "$@"
