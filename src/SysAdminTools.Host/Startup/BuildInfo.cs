@@ -70,7 +70,7 @@ public static class BuildInfo
         // gives "abcdef1".
         var commit = plus > 0 && informational.Length > plus + 1
             ? informational[(plus + 1)..].Substring(0, Math.Min(7, informational.Length - plus - 1))
-            : (string?)null;
+            : null;
 
         DateTime? builtUtc = null;
         try
@@ -82,7 +82,7 @@ public static class BuildInfo
                 builtUtc = File.GetLastWriteTimeUtc(location);
             }
         }
-        catch (System.IO.IOException)
+        catch (IOException)
         {
         }
         catch (UnauthorizedAccessException)

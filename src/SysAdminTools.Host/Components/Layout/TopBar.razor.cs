@@ -8,7 +8,7 @@ namespace SysAdminTools.Host.Components.Layout;
 
 public partial class TopBar
 {
-    [Inject] private Microsoft.JSInterop.IJSRuntime JsRuntime { get; set; } = default!;
+    [Inject] private IJSRuntime JsRuntime { get; set; } = default!;
 
     private PrivilegeLevel _priv;
     private string _account = "";
@@ -18,8 +18,8 @@ public partial class TopBar
     {
         get
         {
-            var dow = Env.DomainOrWorkgroup;
-            return string.IsNullOrEmpty(dow) ? Env.Label : $"{Env.Label} — {dow}";
+            var domainOrWorkgroup = Env.DomainOrWorkgroup;
+            return string.IsNullOrEmpty(domainOrWorkgroup) ? Env.Label : $"{Env.Label} — {domainOrWorkgroup}";
         }
     }
 
@@ -45,10 +45,9 @@ public partial class TopBar
     {
         try
         {
-            var newTheme = await JsRuntime.InvokeAsync<string>("sysadmintools.toggleTheme");
-            _theme = newTheme;
+            _theme = await JsRuntime.InvokeAsync<string>("sysadmintools.toggleTheme");
         }
-        catch (Microsoft.JSInterop.JSException)
+        catch (JSException)
         {
             // If JS hasn't loaded yet, ignore
         }
@@ -60,11 +59,10 @@ public partial class TopBar
         {
             try
             {
-                var current = await JsRuntime.InvokeAsync<string>("sysadmintools.getTheme");
-                _theme = current;
+                _theme = await JsRuntime.InvokeAsync<string>("sysadmintools.getTheme");
                 StateHasChanged();
             }
-            catch (Microsoft.JSInterop.JSException) { }
+            catch (JSException) { }
         }
     }
 
