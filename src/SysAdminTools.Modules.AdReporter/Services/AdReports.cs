@@ -273,7 +273,7 @@ public sealed class AdReports
         var now = DateTime.UtcNow;
         var cutoff = now.AddDays(Math.Max(0, withinDays));
 
-        var rows = new List<(DateTime sortKey, IReadOnlyList<string> Row)>();
+        var rows = new List<(DateTime SortKey, IReadOnlyList<string> Row)>();
         foreach (var entry in PagedSearch(conn, baseDn,
             "(&(objectCategory=person)(objectClass=user)" +
             "(!(userAccountControl:1.2.840.113556.1.4.803:=2)))",
@@ -296,7 +296,7 @@ public sealed class AdReports
                 entry.DistinguishedName,
             }));
         }
-        var sorted = rows.OrderBy(r => r.sortKey).Select(r => r.Row).ToList();
+        var sorted = rows.OrderBy(r => r.SortKey).Select(r => r.Row).ToList();
 
         _log.LogInformation("AD password-expiring report: {Count} enabled accounts expiring within {Days}d in {Domain}",
             sorted.Count, withinDays, domain);
