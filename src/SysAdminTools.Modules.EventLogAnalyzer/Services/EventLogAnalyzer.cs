@@ -31,7 +31,7 @@ public sealed class EventLogAnalyzer
         var matched = 0;
 
         var sinceStr = since.ToString("yyyy-MM-ddTHH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
-        const int Events = 20; // EventIDs ORs per query (keeps the XPath predicate bounded)
+        const int IdsPerQuery = 20; // EventIDs ORed per query (keeps the XPath predicate bounded)
 
         foreach (var logName in new[] { "System", "Application", "Security" })
         {
@@ -40,12 +40,12 @@ public sealed class EventLogAnalyzer
 
             var eventsRead = 0;
             var stop = false;
-            foreach (var chunk in ids.Chunk(Events))
+            foreach (var chunk in ids.Chunk(IdsPerQuery))
             {
                 if (stop) break;
                 // Named log + ID + time window: the server-side filter keeps this off multi-GB logs.
-                var keep = string.Join(" or ", chunk.Select(id => $"EventID={id}"));
-                var xpath = $"*[System[({keep}) and TimeCreated[@SystemTime>='{sinceStr}']]]";
+                var idFilter = string.Join(" or ", chunk.Select(id => $"EventID={id}"));
+                var xpath = $"*[System[({idFilter}) and TimeCreated[@SystemTime>='{sinceStr}']]]";
 
                 try
                 {
@@ -56,8 +56,7 @@ public sealed class EventLogAnalyzer
                         using (rec)
                         {
                             ct.ThrowIfCancellationRequested();
-                            var time = rec.TimeCreated ?? DateTime.Now;
-                            var utc = time.ToUniversalTime();
+                            var utc = (rec.TimeCreated ?? DateTime.Now).ToUniversalTime();
                             if (++eventsRead > MaxEventsPerLog)
                             {
                                 notes.Add($"{logName}: stopped at {MaxEventsPerLog:N0} events — counts are a lower bound.");
