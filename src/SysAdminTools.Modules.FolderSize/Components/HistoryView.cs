@@ -15,7 +15,7 @@ public class HistoryView : ComponentBase
     /// </summary>
     [Parameter] public bool NetworkMode { get; set; }
 
-    private string _newScanRoute => NetworkMode ? "/tools/network-storage" : "/tools/folder-size";
+    private string NewScanRoute => NetworkMode ? "/tools/network-storage" : "/tools/folder-size";
 
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private ScanRepository Repo { get; set; } = default!;
@@ -51,7 +51,7 @@ public class HistoryView : ComponentBase
             builder.AddAttribute(10, "class", "subtle");
             builder.AddContent(11, "No saved scans yet. ");
             builder.OpenElement(12, "a");
-            builder.AddAttribute(13, "href", _newScanRoute);
+            builder.AddAttribute(13, "href", NewScanRoute);
             builder.AddContent(14, "Run one");
             builder.CloseElement();
             builder.AddContent(15, ".");

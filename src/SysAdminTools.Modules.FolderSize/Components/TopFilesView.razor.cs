@@ -31,7 +31,7 @@ public class TopFilesView : ComponentBase
     private string _nameRegex = "";
     private string? _regexError;
 
-    private bool _hasFilter =>
+    private bool HasFilter =>
            !string.IsNullOrWhiteSpace(_ext)
         || !string.IsNullOrWhiteSpace(_minSizeText)
         || !string.IsNullOrWhiteSpace(_maxSizeText)
@@ -49,7 +49,7 @@ public class TopFilesView : ComponentBase
         DateFilter(builder, 5, "Modified after", _after, v => _after = v);
         DateFilter(builder, 6, "before", _before, v => _before = v);
         TextFilter(builder, 7, "Name regex", "flex: 1; min-width: 160px;", null, "backup.*\\.bak", _nameRegex, v => _nameRegex = v);
-        if (_hasFilter)
+        if (HasFilter)
         {
             builder.OpenElement(8, "button");
             builder.AddAttribute(9, "class", "btn-secondary btn-mini");
@@ -70,7 +70,7 @@ public class TopFilesView : ComponentBase
 
         builder.OpenElement(16, "div");
         builder.AddAttribute(17, "class", "filter-summary subtle");
-        if (_hasFilter)
+        if (HasFilter)
         {
             builder.OpenElement(18, "span");
             builder.AddContent(19, $"{_matchCount} matching file(s) · {FormatBytes(_matchBytes)}");
@@ -136,7 +136,7 @@ public class TopFilesView : ComponentBase
             builder.OpenElement(48, "td");
             builder.AddAttribute(49, "colspan", "4");
             builder.AddAttribute(50, "class", "empty");
-            builder.AddContent(51, _hasFilter ? "No files match the filter." : "No files yet.");
+            builder.AddContent(51, HasFilter ? "No files match the filter." : "No files yet.");
             builder.CloseElement();
             builder.CloseElement();
         }
@@ -249,7 +249,7 @@ public class TopFilesView : ComponentBase
         if (string.IsNullOrWhiteSpace(s)) return false;
         var m = Regex.Match(s.Trim(), @"^(?<n>[0-9]*\.?[0-9]+)\s*(?<u>[kKmMgGtT])?[bB]?$");
         if (!m.Success) return false;
-        var n = double.Parse(m.Groups["n"].Value, System.Globalization.CultureInfo.InvariantCulture);
+        var n = double.Parse(m.Groups["n"].Value, CultureInfo.InvariantCulture);
         double factor = m.Groups["u"].Value.ToLowerInvariant() switch
         {
             "k" => 1024.0,

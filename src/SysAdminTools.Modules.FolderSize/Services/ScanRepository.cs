@@ -34,73 +34,73 @@ public sealed class ScanRepository
 
     /// <summary>Persists the full-fidelity tree via hand-rolled SQL inside one transaction.
     /// The scan row is INSERTed first; then folders; then files; then skipped entries.</summary>
-public async Task<Guid> SaveAsync(FolderScan scan, string? name, CancellationToken ct = default)
-{
-    var conn = (SqliteConnection)_db.Database.GetDbConnection();
-    if (conn.State != System.Data.ConnectionState.Open)
-        await conn.OpenAsync(ct);
-
-    var tx = conn.BeginTransaction();
-    try
+    public async Task<Guid> SaveAsync(FolderScan scan, string? name, CancellationToken ct = default)
     {
-        var b = new Scan
-        {
-            Id = scan.Id,
-            ModuleId = "folder-size",
-            RootPath = scan.Root.FullPath,
-            StartedUtc = scan.StartedUtc,
-            CompletedUtc = scan.CompletedUtc,
-            DurationMs = scan.Stopwatch.ElapsedMilliseconds,
-            FileCount = scan.Root.TotalFileCount,
-            FolderCount = scan.Root.TotalFolderCount,
-            TotalBytes = scan.Root.TotalBytes,
-            MachineName = Environment.MachineName,
-            UserName = Environment.UserName,
-            Name = name,
-            OptionsJson = System.Text.Json.JsonSerializer.Serialize(scan.Options),
-            SkippedCount = scan.Skipped.Count,
-            FailureMessage = scan.FailureMessage
-        };
+        var conn = (SqliteConnection)_db.Database.GetDbConnection();
+        if (conn.State != System.Data.ConnectionState.Open)
+            await conn.OpenAsync(ct);
 
-        using (var cmd = conn.CreateCommand())
+        var tx = conn.BeginTransaction();
+        try
         {
-            cmd.Transaction = tx;
-            cmd.CommandText = @"
+            var meta = new Scan
+            {
+                Id = scan.Id,
+                ModuleId = "folder-size",
+                RootPath = scan.Root.FullPath,
+                StartedUtc = scan.StartedUtc,
+                CompletedUtc = scan.CompletedUtc,
+                DurationMs = scan.Stopwatch.ElapsedMilliseconds,
+                FileCount = scan.Root.TotalFileCount,
+                FolderCount = scan.Root.TotalFolderCount,
+                TotalBytes = scan.Root.TotalBytes,
+                MachineName = Environment.MachineName,
+                UserName = Environment.UserName,
+                Name = name,
+                OptionsJson = JsonSerializer.Serialize(scan.Options),
+                SkippedCount = scan.Skipped.Count,
+                FailureMessage = scan.FailureMessage
+            };
+
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.Transaction = tx;
+                cmd.CommandText = @"
                 INSERT INTO Scans (Id, ModuleId, RootPath, StartedUtc, CompletedUtc, DurationMs,
                                    FileCount, FolderCount, TotalBytes, MachineName, UserName,
                                    Name, Tags, OptionsJson, SkippedCount, FailureMessage)
                 VALUES ($id, $mod, $root, $started, $completed, $dur,
                         $files, $folders, $bytes, $machine, $user,
                         $name, NULL, $opts, $skipped, $fail);";
-            cmd.Parameters.AddWithValue("$id", IdText(b.Id));
-            cmd.Parameters.AddWithValue("$mod", b.ModuleId);
-            cmd.Parameters.AddWithValue("$root", b.RootPath);
-            cmd.Parameters.AddWithValue("$started", b.StartedUtc.ToString("o"));
-            cmd.Parameters.AddWithValue("$completed", b.CompletedUtc?.ToString("o") ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$dur", b.DurationMs);
-            cmd.Parameters.AddWithValue("$files", b.FileCount);
-            cmd.Parameters.AddWithValue("$folders", b.FolderCount);
-            cmd.Parameters.AddWithValue("$bytes", b.TotalBytes);
-            cmd.Parameters.AddWithValue("$machine", b.MachineName ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$user", b.UserName ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$name", b.Name ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$opts", b.OptionsJson ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$skipped", b.SkippedCount);
-            cmd.Parameters.AddWithValue("$fail", b.FailureMessage ?? (object)DBNull.Value);
-            await cmd.ExecuteNonQueryAsync(ct);
+                cmd.Parameters.AddWithValue("$id", IdText(meta.Id));
+                cmd.Parameters.AddWithValue("$mod", meta.ModuleId);
+                cmd.Parameters.AddWithValue("$root", meta.RootPath);
+                cmd.Parameters.AddWithValue("$started", meta.StartedUtc.ToString("o"));
+                cmd.Parameters.AddWithValue("$completed", meta.CompletedUtc?.ToString("o") ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$dur", meta.DurationMs);
+                cmd.Parameters.AddWithValue("$files", meta.FileCount);
+                cmd.Parameters.AddWithValue("$folders", meta.FolderCount);
+                cmd.Parameters.AddWithValue("$bytes", meta.TotalBytes);
+                cmd.Parameters.AddWithValue("$machine", meta.MachineName ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$user", meta.UserName ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$name", meta.Name ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$opts", meta.OptionsJson ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("$skipped", meta.SkippedCount);
+                cmd.Parameters.AddWithValue("$fail", meta.FailureMessage ?? (object)DBNull.Value);
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+
+            await SaveFoldersAndFilesAsync(conn, tx, scan, ct);
+            await SaveSkippedAsync(conn, tx, scan, ct);
+
+            tx.Commit();
+            return scan.Id;
         }
-
-        await SaveFoldersAndFilesAsync(conn, tx, scan, ct);
-        await SaveSkippedAsync(conn, tx, scan, ct);
-
-        tx.Commit();
-        return scan.Id;
+        finally
+        {
+            tx?.Dispose();
+        }
     }
-    finally
-    {
-        tx?.Dispose();
-    }
-}
 
     private static async Task SaveFoldersAndFilesAsync(SqliteConnection conn, SqliteTransaction tx,
         FolderScan scan, CancellationToken ct)
