@@ -9,7 +9,7 @@ namespace SysAdminTools.Modules.LanSpeedTest;
 
 public class _Imports : ComponentBase
 {
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
     }
 }

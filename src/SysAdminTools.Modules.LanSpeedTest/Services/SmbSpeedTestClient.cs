@@ -112,7 +112,7 @@ public sealed class SmbSpeedTestClient
         // Only a capacity estimate; the list grows if more samples arrive.
         var samples = new List<ThroughputSample>((int)(totalBytes / (ChunkBytes * 4)) + 8);
         long total = 0;
-        long lastTick = 0;
+        long lastTickBytes = 0;
         // The stopwatch starts before the file is opened and is read after the flush, so open and
         // flush time count toward the duration.
         var sw = Stopwatch.StartNew();
@@ -131,7 +131,7 @@ public sealed class SmbSpeedTestClient
                 var n = (int)Math.Min(ChunkBytes, remaining);
                 await fs.WriteAsync(buf.AsMemory(0, n), ct);
                 total += n;
-                lastTick = TryEmitSample(sw, total, lastTick, samples, progress);
+                lastTickBytes = TryEmitSample(sw, total, lastTickBytes, samples, progress);
             }
 
             await fs.FlushAsync(ct);
@@ -154,7 +154,7 @@ public sealed class SmbSpeedTestClient
         var buf = System.Buffers.ArrayPool<byte>.Shared.Rent(ChunkBytes);
         var samples = new List<ThroughputSample>(64);
         long total = 0;
-        long lastTick = 0;
+        long lastTickBytes = 0;
         // As in the upload, the time to open the file counts toward the measured duration.
         var sw = Stopwatch.StartNew();
 
@@ -168,7 +168,7 @@ public sealed class SmbSpeedTestClient
             while ((n = await fs.ReadAsync(buf.AsMemory(0, ChunkBytes), ct)) > 0)
             {
                 total += n;
-                lastTick = TryEmitSample(sw, total, lastTick, samples, progress);
+                lastTickBytes = TryEmitSample(sw, total, lastTickBytes, samples, progress);
             }
         }
         finally
@@ -183,7 +183,7 @@ public sealed class SmbSpeedTestClient
     }
 
     /// <summary>Emit a sample if at least one tick has elapsed since the last one.
-    /// Returns the new lastTick byte count.</summary>
+    /// Returns the new lastTickBytes count.</summary>
     private static long TryEmitSample(
         Stopwatch sw, long total, long lastTickBytes,
         List<ThroughputSample> samples, IProgress<ThroughputSample>? progress)

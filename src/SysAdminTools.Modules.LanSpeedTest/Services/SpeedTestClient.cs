@@ -53,7 +53,7 @@ public sealed class SpeedTestClient
         var buf = ArrayPool<byte>.Shared.Rent(SpeedTestProtocol.ChunkBytes);
         new Random().NextBytes(buf);
         long total = 0;
-        long lastTick = 0;
+        long lastTickBytes = 0;
         var sw = Stopwatch.StartNew();
         try
         {
@@ -62,7 +62,7 @@ public sealed class SpeedTestClient
                 ct.ThrowIfCancellationRequested();
                 await stream.WriteAsync(buf.AsMemory(0, buf.Length), ct);
                 total += buf.Length;
-                lastTick = TryEmitSample(sw, total, lastTick, samples, progress);
+                lastTickBytes = TryEmitSample(sw, total, lastTickBytes, samples, progress);
             }
             await stream.FlushAsync(ct);
             // Tells the server the upload is over; it answers BYE once it has read everything.
@@ -81,7 +81,7 @@ public sealed class SpeedTestClient
     {
         var buf = ArrayPool<byte>.Shared.Rent(SpeedTestProtocol.ChunkBytes);
         long total = 0;
-        long lastTick = 0;
+        long lastTickBytes = 0;
         var sw = Stopwatch.StartNew();
         try
         {
@@ -91,7 +91,7 @@ public sealed class SpeedTestClient
                 var read = await stream.ReadAsync(buf.AsMemory(0, buf.Length), ct);
                 if (read == 0) break;
                 total += read;
-                lastTick = TryEmitSample(sw, total, lastTick, samples, progress);
+                lastTickBytes = TryEmitSample(sw, total, lastTickBytes, samples, progress);
             }
             return total;
         }

@@ -74,7 +74,7 @@ public sealed class SpeedTestServer : BackgroundService
                 dir, peer, bytes, durationMs);
         }
         catch (OperationCanceledException) { }
-        catch (System.IO.IOException ex)
+        catch (IOException ex)
         {
             _log.LogDebug(ex, "Speed-test session with {Peer} ended (io)", peer);
         }
