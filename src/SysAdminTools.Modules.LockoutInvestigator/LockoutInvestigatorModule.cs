@@ -25,7 +25,7 @@ public sealed class LockoutInvestigatorModule : ISysAdminModule
     /// <summary>
     /// An empty list means the tool needs no extra Windows features installed.
     /// </summary>
-    public IReadOnlyList<string> RequiredWindowsFeatures => System.Array.Empty<string>();
+    public IReadOnlyList<string> RequiredWindowsFeatures => Array.Empty<string>();
 
     public void Register(IModuleRegistrationContext ctx)
     {

@@ -1,4 +1,3 @@
-#pragma warning disable 1591
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

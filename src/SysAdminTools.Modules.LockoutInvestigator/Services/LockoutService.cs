@@ -217,7 +217,7 @@ public sealed class LockoutService
 
     /// <summary>Reads a 4740 event into a <see cref="LockoutEvent"/>; its caller computer is TargetDomainName.</summary>
     internal static LockoutEvent ParseLockout(XElement ev, string dc) =>
-        new(EventTime(ev), dc, Blank(DataValue(ev, "TargetDomainName")));
+        new(EventTime(ev), dc, NullIfBlank(DataValue(ev, "TargetDomainName")));
 
     /// <summary>
     /// Reads a 4625, 4771 or 4776 event into a <see cref="FailedLogon"/>; a 4776 that succeeded
@@ -233,7 +233,7 @@ public sealed class LockoutService
                 var subStatus = NormalizeStatus(DataValue(ev, "SubStatus"));
                 if (subStatus is null or "0x0") subStatus = NormalizeStatus(DataValue(ev, "Status"));
                 var logonType = int.TryParse(DataValue(ev, "LogonType"), out var t) ? t : 0;
-                return new FailedLogon(time, Blank(DataValue(ev, "WorkstationName")), CleanAddress(DataValue(ev, "IpAddress")),
+                return new FailedLogon(time, NullIfBlank(DataValue(ev, "WorkstationName")), CleanAddress(DataValue(ev, "IpAddress")),
                     logonType, LogonTypeName(logonType), subStatus, FailureReason(subStatus), dc);
             }
             case 4771:
@@ -246,7 +246,7 @@ public sealed class LockoutService
             {
                 var status = NormalizeStatus(DataValue(ev, "Status"));
                 if (status is null or "0x0") return null;
-                return new FailedLogon(time, Blank(DataValue(ev, "Workstation")?.TrimStart('\\')), null,
+                return new FailedLogon(time, NullIfBlank(DataValue(ev, "Workstation")?.TrimStart('\\')), null,
                     0, "NTLM credential validation", status, FailureReason(status), dc);
             }
             default:
@@ -557,20 +557,20 @@ public sealed class LockoutService
             .FirstOrDefault(d => (string?)d.Attribute("Name") == name)?.Value;
 
     /// <summary>"-" and empty, as Windows writes an absent value, become null.</summary>
-    private static string? Blank(string? value) =>
+    private static string? NullIfBlank(string? value) =>
         string.IsNullOrWhiteSpace(value) || value.Trim() == "-" ? null : value.Trim();
 
     /// <summary>An IPv4 address written as IPv6-mapped (::ffff:10.0.0.5), as 4771 writes it, loses its prefix.</summary>
     private static string? CleanAddress(string? value)
     {
-        var address = Blank(value);
+        var address = NullIfBlank(value);
         return address is not null && address.StartsWith("::ffff:", StringComparison.OrdinalIgnoreCase) ? address[7..] : address;
     }
 
     /// <summary>"0xc000006a" as events write it becomes "0xC000006A", the form <see cref="FailureReason"/> knows.</summary>
     private static string? NormalizeStatus(string? value)
     {
-        var status = Blank(value);
+        var status = NullIfBlank(value);
         if (status is null) return null;
         var hex = status.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? status[2..] : status;
         return long.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var n) ? $"0x{n:X}" : status;

@@ -1,1 +1,0 @@
-namespace SysAdminTools.Modules.LockoutInvestigator;
