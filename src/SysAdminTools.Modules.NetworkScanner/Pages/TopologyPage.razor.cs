@@ -13,7 +13,7 @@ namespace SysAdminTools.Modules.NetworkScanner.Pages;
 public class TopologyPage : ComponentBase, IDisposable
 {
     [Inject] private IJSRuntime JS { get; set; } = default!;
-    [Inject] private TopologyTargetRepository Targets { get; set; } = default!;
+    [Inject] private TopologyTargetRepository TargetRepository { get; set; } = default!;
     [Inject] private TopologyDiscovery Discovery { get; set; } = default!;
 
     private string _targets = "";
@@ -485,7 +485,7 @@ public class TopologyPage : ComponentBase, IDisposable
                         builder.AddMarkupContent(251, "\n                                    ");
                         builder.OpenElement(252, "td");
                         builder.AddAttribute(253, "class", "num col-num");
-                        builder.AddContent(254, (object)host.RoundTripMs);
+                        builder.AddContent(254, host.RoundTripMs);
                         builder.AddContent(255, " ms");
                         builder.CloseElement();
                         builder.CloseElement();
@@ -616,12 +616,12 @@ public class TopologyPage : ComponentBase, IDisposable
                 builder.CloseElement();
                 builder.AddMarkupContent(331, "\n                        ");
                 builder.OpenElement(332, "td");
-                builder.AddContent(333, (object)device.Kind);
+                builder.AddContent(333, device.Kind);
                 builder.CloseElement();
                 builder.AddMarkupContent(334, "\n                        ");
                 builder.OpenElement(335, "td");
                 builder.AddAttribute(336, "class", "num col-num");
-                builder.AddContent(337, (object)device.InterfaceCount);
+                builder.AddContent(337, device.InterfaceCount);
                 builder.CloseElement();
                 builder.AddMarkupContent(338, "\n                        ");
                 builder.OpenElement(339, "td");
@@ -678,7 +678,7 @@ public class TopologyPage : ComponentBase, IDisposable
     {
         try
         {
-            _recent = await Targets.ListAsync();
+            _recent = await TargetRepository.ListAsync();
         }
         catch (Exception ex)
         {
@@ -740,7 +740,7 @@ public class TopologyPage : ComponentBase, IDisposable
     {
         try
         {
-            await Targets.DeleteAsync(id);
+            await TargetRepository.DeleteAsync(id);
         }
         catch (Exception ex)
         {
@@ -792,7 +792,7 @@ public class TopologyPage : ComponentBase, IDisposable
 
             // CancellationToken.None means that once discovery has returned, pressing Cancel can
             // no longer stop the run from being remembered.
-            await Targets.RecordAsync(targets, _result.Devices.Count, _result.TargetsProbed, CancellationToken.None);
+            await TargetRepository.RecordAsync(targets, _result.Devices.Count, _result.TargetsProbed, CancellationToken.None);
             await LoadRecentAsync();
         }
         catch (OperationCanceledException)
@@ -984,19 +984,19 @@ public class TopologyPage : ComponentBase, IDisposable
         }
 
         var sb = new StringBuilder("Priority,Likely,Ip,Hostname,Mac,Vendor,PingMs,EnableSnmp,EnableLldp\n");
-        foreach (var (d, h) in NeedsSnmpRanked())
+        foreach (var (candidate, hint) in NeedsSnmpRanked())
         {
             // Priority is written first so that sorting the sheet on that column restores the
             // page's order.
-            sb.Append(h.Priority).Append(',')
-              .Append(Csv(h.Label)).Append(',')
-              .Append(d.Ip).Append(',')
-              .Append(Csv(d.Hostname ?? "")).Append(',')
-              .Append(Csv(d.Mac ?? "")).Append(',')
-              .Append(Csv(d.Vendor ?? "")).Append(',')
-              .Append(d.RoundTripMs).Append(',')
-              .Append(Csv(h.SnmpHint)).Append(',')
-              .Append(Csv(h.LldpHint ?? "")).Append('\n');
+            sb.Append(hint.Priority).Append(',')
+              .Append(Csv(hint.Label)).Append(',')
+              .Append(candidate.Ip).Append(',')
+              .Append(Csv(candidate.Hostname ?? "")).Append(',')
+              .Append(Csv(candidate.Mac ?? "")).Append(',')
+              .Append(Csv(candidate.Vendor ?? "")).Append(',')
+              .Append(candidate.RoundTripMs).Append(',')
+              .Append(Csv(hint.SnmpHint)).Append(',')
+              .Append(Csv(hint.LldpHint ?? "")).Append('\n');
         }
 
         var bytes = Encoding.UTF8.GetBytes(sb.ToString());
