@@ -124,8 +124,8 @@ public sealed class PermissionsScanner
         catch (IdentityNotMappedException)
         {
             // A domain SID we can't resolve — usually a removed user or a stale migration SID.
-            var domain = sid.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase);
-            return ("(unresolved SID)", domain);
+            var isDomainSid = sid.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase);
+            return ("(unresolved SID)", isDomainSid);
         }
         catch (Exception) { return ("(unresolved SID)", false); }
     }
