@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Scripted run of the tray (011_Tray, net48 build under Mono): starts Xvfb and a tray host (trayer), starts
+# Scripted run of the tray (src/SysAdminTools.Tray, net48 build under Mono): starts Xvfb and a tray host (trayer), starts
 # the tray with the stand-in sc.exe (stubs/sc) first on PATH, checks that its icon docks, uses Start service
 # and Stop service through its menu (the stand-in records both and starts/stops the host with the README's
 # start command), then Quit, which must end the process with exit code 0.
@@ -8,7 +8,7 @@
 # TRAY_EXE overrides the tray to run (default: the Debug net48 build, built here when missing).
 set -uo pipefail
 repo="$(cd "$(dirname "$0")/../.." && pwd)"
-exe="${TRAY_EXE:-$repo/011_Tray/bin/Debug/net48/SysAdminTools.Tray.exe}"
+exe="${TRAY_EXE:-$repo/src/SysAdminTools.Tray/bin/Debug/net48/SysAdminTools.Tray.exe}"
 work="$(mktemp -d)"
 export SC_STANDIN_RUN_DIR="$work/sc"
 passed=0
@@ -59,7 +59,7 @@ menu_shown() { [ -n "$(comm -13 <(sort <<<"$1") <(viewable_windows | sort))" ]; 
 
 host_answers && fail "port 5280 is already in use; stop the host first"
 if [ ! -f "$exe" ]; then
-    dotnet build "$repo/011_Tray/SysAdminTools.Tray.csproj" -f net48 -nologo -v q || fail "the net48 build failed"
+    dotnet build "$repo/src/SysAdminTools.Tray/SysAdminTools.Tray.csproj" -f net48 -nologo -v q || fail "the net48 build failed"
 fi
 
 # Xvfb on a free display from 100 up (away from the low numbers other X servers on the machine take).
