@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.ServiceProcess;
 using System.Windows.Forms;
-using System.Reflection;
 
 namespace SysAdminTools.Tray;
 
@@ -96,7 +95,7 @@ internal static class Program
 
         private static ServiceControllerStatus? GetServiceStatus()
         {
-            try { using var ctlr = new ServiceController(ServiceName); return ctlr.Status; }
+            try { using var controller = new ServiceController(ServiceName); return controller.Status; }
             catch { return null; }
         }
 
